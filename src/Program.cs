@@ -109,15 +109,20 @@ namespace Agilent.Qual
 
             if (userDataKey != null)
             {
-                string localPackage = userDataKey.GetValue(LocalPackageValue) as string;
-
-                // A null or missing file is skipped; the registry cleanup still proceeds.
-                if (localPackage != null && File.Exists(localPackage))
+                try
                 {
-                    File.Delete(localPackage);
-                }
+                    string localPackage = userDataKey.GetValue(LocalPackageValue) as string;
 
-                userDataKey.Close();
+                    // A null or missing file is skipped; the registry cleanup still proceeds.
+                    if (localPackage != null && File.Exists(localPackage))
+                    {
+                        File.Delete(localPackage);
+                    }
+                }
+                finally
+                {
+                    userDataKey.Close();
+                }
             }
 
 
