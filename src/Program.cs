@@ -105,13 +105,13 @@ namespace Agilent.Qual
             {
             }
 
-            RegistryKey userDataKey = Registry.LocalMachine.OpenSubKey(UserDataInstallPropertiesKey);
+            RegistryKey installPropertiesKey = Registry.LocalMachine.OpenSubKey(UserDataInstallPropertiesKey);
 
-            if (userDataKey != null)
+            if (installPropertiesKey != null)
             {
                 try
                 {
-                    string localPackage = userDataKey.GetValue(LocalPackageValue) as string;
+                    string localPackage = installPropertiesKey.GetValue(LocalPackageValue) as string;
 
                     // A null or missing file is skipped; the registry cleanup still proceeds.
                     if (localPackage != null && File.Exists(localPackage))
@@ -121,7 +121,7 @@ namespace Agilent.Qual
                 }
                 finally
                 {
-                    userDataKey.Close();
+                    installPropertiesKey.Close();
                 }
             }
 
